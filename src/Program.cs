@@ -12,9 +12,10 @@ namespace ZalteVik
     {
         private static int Main(string[] args)
         {
-            var options = new Options();
+            Options options = null;
+            Parser.Default.ParseArguments<Options>(args).WithParsed(parsed => options = parsed);
 
-            if (Parser.Default.ParseArgumentsStrict(args, options))
+            if (options != null)
             {
                 try
                 {
@@ -40,7 +41,7 @@ namespace ZalteVik
                     return 2;
                 }
             }
-            // ParseArgumentsStrict fails on bad or missing required arguments and returns 1 here.
+            // ParseArguments prints the errors and usage on bad or missing required arguments; 1 is returned here.
             return 1;
         }
     }

@@ -34,12 +34,12 @@ namespace ZalteVik.Locations
                 pattern.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
 
             // A UNC path such as \\server\share\a splits into server, share, a; both server and
-            // share belong to the root, so two parts are skipped, while a drive path like C:\a
-            // skips only C:.
+            // share belong to the root, so two parts are skipped, while another rooted path skips
+            // the parts of its root: C: for C:\a, none for \a, whose root is only a separator.
             var remainingParts = IsUncPath(pattern) ?
                 remainingPattern.Skip(2).ToArray() :
                 isRooted ?
-                    remainingPattern.Skip(1).ToArray() :
+                    remainingPattern.Skip(Path.GetPathRoot(pattern).Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries).Length).ToArray() :
                     remainingPattern;
 
             return GetNextLocation(startDirectory, remainingParts);

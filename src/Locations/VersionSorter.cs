@@ -73,9 +73,9 @@ namespace ZalteVik.Locations
                 if (!_isFilePath.HasValue)
                 {
                     bool isPathRooted = Path.IsPathRooted(_options.LocationPattern);
-                    // A relative pattern is resolved against the application base directory, not
-                    // the current working directory.
-                    string path = isPathRooted ? _options.LocationPattern : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, _options.LocationPattern);
+                    // A relative pattern is resolved against the current working directory, as
+                    // LocationBuilder resolves it.
+                    string path = isPathRooted ? _options.LocationPattern : Path.Combine(Environment.CurrentDirectory, _options.LocationPattern);
                     _isFilePath = _fileItemFactory.FileExist(path);
                 }
 

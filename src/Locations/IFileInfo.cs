@@ -1,0 +1,13 @@
+using System.IO;
+
+namespace ZalteVik.Locations
+{
+    public interface IFileInfo
+    {
+        string Name { get; }
+
+        string FullName { get; }
+
+        Stream OpenRead();
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace ZalteVik.Locations
+{
+    public interface IFileSorter
+    {
+        IEnumerable<IFileInfo> Sort(IEnumerable<IFileInfo> files);
+    }
+}
