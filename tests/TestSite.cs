@@ -30,14 +30,19 @@ namespace ZalteVik.Tests
 
         public void Write(string relativePath, string content)
         {
-            var path = Path.Combine(Root, relativePath.Replace('\\', Path.DirectorySeparatorChar));
+            var path = FullPath(relativePath);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, content);
         }
 
         public string Read(string relativePath)
         {
-            return File.ReadAllText(Path.Combine(Root, relativePath.Replace('\\', Path.DirectorySeparatorChar)));
+            return File.ReadAllText(FullPath(relativePath));
+        }
+
+        private string FullPath(string relativePath)
+        {
+            return Path.Combine(Root, relativePath.Replace('\\', Path.DirectorySeparatorChar));
         }
 
         /// <summary>
