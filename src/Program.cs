@@ -29,7 +29,7 @@ namespace ZalteVik
                 }
                 catch (ValidationErrorException e)
                 {
-                    ConsoleOutput.Instance.WriteLineError(e.Message);
+                    ConsoleOutput.Instance.WriteLineError("{0}", e.Message);
                     return 1;
                 }
                 catch (Exception e)
@@ -37,7 +37,7 @@ namespace ZalteVik
                     ConsoleOutput.Instance.WriteLineError("");
                     ConsoleOutput.Instance.WriteLineError("ZalteVik was stopped due to an exception, more details:");
                     ConsoleOutput.Instance.WriteLineError("");
-                    ConsoleOutput.Instance.WriteLineError(e.ToString());
+                    ConsoleOutput.Instance.WriteLineError("{0}", e.ToString());
                     return 2;
                 }
             }

@@ -36,7 +36,7 @@ namespace ZalteVik.Config
 
             foreach (var file in files)
             {
-                ConsoleOutput.Instance.WriteLineInfo("Processing " + file.FullName);
+                ConsoleOutput.Instance.WriteLineInfo("Processing {0}", file.FullName);
 
                 using (Stream stream = file.OpenRead())
                 {

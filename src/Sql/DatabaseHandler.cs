@@ -270,8 +270,17 @@ namespace ZalteVik.Sql
             return _conn = ExecuteWithRetry(() =>
             {
                 var conn = DbProviderFactory.CreateConnection();
-                conn.ConnectionString = ConnectionStringSettings.ConnectionString;
-                conn.Open(); //open so DataAdapter will not close connection, we do want to close it ourselves
+                try
+                {
+                    conn.ConnectionString = ConnectionStringSettings.ConnectionString;
+                    conn.Open(); //open so DataAdapter will not close connection, we do want to close it ourselves
+                }
+                catch
+                {
+                    // A failed attempt's connection is released before the retry makes a new one.
+                    conn.Dispose();
+                    throw;
+                }
                 return conn;
             }
             );

@@ -178,8 +178,10 @@ namespace ZalteVik.Sql
                         DatabaseHandler.Execute(
                             () =>
                                 {
-                                    var cmd = this.DatabaseHandler.CreateCommand(sqlStatement.ToString());
-                                    cmd.ExecuteNonQuery();
+                                    using (var cmd = this.DatabaseHandler.CreateCommand(sqlStatement.ToString()))
+                                    {
+                                        cmd.ExecuteNonQuery();
+                                    }
                                     return true;
                                 }, 
                              false);
@@ -204,7 +206,7 @@ namespace ZalteVik.Sql
         {
             foreach (var fileInfo in files)
             {
-                ConsoleOutput.Instance.WriteLineInfo("Processing " + fileInfo.FullName);
+                ConsoleOutput.Instance.WriteLineInfo("Processing {0}", fileInfo.FullName);
 
                 using (var fileStream = fileInfo.OpenRead())
                 {
@@ -228,7 +230,7 @@ namespace ZalteVik.Sql
                     switch (validationResult.StatusCode)
                     {
                         case SqlStatusCode.Valid:
-                            ConsoleOutput.Instance.WriteLineDebug("Running script " + fileInfo.Name);
+                            ConsoleOutput.Instance.WriteLineDebug("Running script {0}", fileInfo.Name);
                             ExecuteScript(stream);
                             break;
                         case SqlStatusCode.Invalid:
@@ -253,8 +255,7 @@ namespace ZalteVik.Sql
 
             return DatabaseHandler.Execute(() =>
             {
-                var validateCmd = this.DatabaseHandler.CreateCommand(commandText);
-
+                using (var validateCmd = this.DatabaseHandler.CreateCommand(commandText))
                 using (var reader = validateCmd.ExecuteReader())
                 {
                     if (reader.Read())
@@ -266,11 +267,11 @@ namespace ZalteVik.Sql
                         {
                             throw new ArgumentNullException("Validating query did not return a valid status code, this number should be either -1, 0 or 1. There query was:\n\r" + commandText);
                         }
-                        ConsoleOutput.Instance.WriteLineDebug(string.Format("Script validation: {0} - {1}", statusCodeValue, (reader[1] as string) ?? ""));
+                        ConsoleOutput.Instance.WriteLineDebug(string.Format("Script validation: {0} - {1}", statusCodeValue, (reader.FieldCount > 1 ? reader[1] as string : null) ?? ""));
                         return new SqlValidationStatus
                         {
                             StatusCode = (SqlStatusCode)reader[0],
-                            StatusString = reader[1] as string
+                            StatusString = reader.FieldCount > 1 ? reader[1] as string : null
                         };
                     }
                     else
