@@ -267,11 +267,12 @@ namespace ZalteVik.Sql
                         {
                             throw new ArgumentNullException("Validating query did not return a valid status code, this number should be either -1, 0 or 1. There query was:\n\r" + commandText);
                         }
-                        ConsoleOutput.Instance.WriteLineDebug(string.Format("Script validation: {0} - {1}", statusCodeValue, (reader.FieldCount > 1 ? reader[1] as string : null) ?? ""));
+                        var statusString = reader.FieldCount > 1 ? reader[1] as string : null;
+                        ConsoleOutput.Instance.WriteLineDebug(string.Format("Script validation: {0} - {1}", statusCodeValue, statusString ?? ""));
                         return new SqlValidationStatus
                         {
                             StatusCode = (SqlStatusCode)reader[0],
-                            StatusString = reader.FieldCount > 1 ? reader[1] as string : null
+                            StatusString = statusString
                         };
                     }
                     else
