@@ -21,24 +21,24 @@ namespace ZalteVik.Common
         /// </summary>
         public virtual void Execute(ILocation location)
         {
-            var location1 = location as IUpdateableLocation;
+            var updateableLocation = location as IUpdateableLocation;
 
-            if (location1 != null)
+            if (updateableLocation != null)
             {
-                if (location1.Updates.Any())
+                if (updateableLocation.Updates.Any())
                 {
                     // The count accumulates across every Execute call on this instance and is
                     // never reset here.
-                    ProcessedFiles += location1.Updates.Count();
+                    ProcessedFiles += updateableLocation.Updates.Count();
 
                     // Throws KeyNotFoundException if no executor was registered for this update
                     // type.
-                    IUpdateExecuter e = _executors[location1.Type];
-                    e.Execute(location1.Updates);
+                    IUpdateExecuter e = _executors[updateableLocation.Type];
+                    e.Execute(updateableLocation.Updates);
                 }
                 else
                 {
-                    ConsoleOutput.Instance.WriteLineDebug("Found location {0} with {1} files of type {2}", location1.Location, location1.Updates.Count(), location1.Type);
+                    ConsoleOutput.Instance.WriteLineDebug("Found location {0} with {1} files of type {2}", updateableLocation.Location, updateableLocation.Updates.Count(), updateableLocation.Type);
                     return;
                 }
 

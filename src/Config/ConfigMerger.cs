@@ -18,11 +18,11 @@ namespace ZalteVik.Config
         private FileInfo _webConfigFileInfo;
         private XmlDocument _xmlWebConfig;
 
-        public ConfigMerger(string WebConfigPath)
+        public ConfigMerger(string webConfigPath)
         {
-            _webConfigFileInfo = new FileInfo(WebConfigPath);
+            _webConfigFileInfo = new FileInfo(webConfigPath);
             _xmlWebConfig = new XmlDocument() { PreserveWhitespace = true };
-            _xmlWebConfig.Load(WebConfigPath);
+            _xmlWebConfig.Load(webConfigPath);
         }
 
         public XmlDocument WebConfig
@@ -155,16 +155,16 @@ namespace ZalteVik.Config
             return xdoc;
         }
         
-        private void ReplaceConfigSourceElementsFromFile(string configSourceFile, XmlDocument WebConfig, XmlNode hostNode)
+        private void ReplaceConfigSourceElementsFromFile(string configSourceFile, XmlDocument webConfig, XmlNode hostNode)
         {
             // The attribute is copied before the host node is swapped out, so the imported root
             // element keeps its link back to the file.
-            XmlAttribute attr = ImportAttributeToXmlDocument(WebConfig, hostNode.Attributes[_configSource]);
+            XmlAttribute attr = ImportAttributeToXmlDocument(webConfig, hostNode.Attributes[_configSource]);
 
             XmlDocument xmlConfigSource = new XmlDocument();
             xmlConfigSource.Load(configSourceFile);
 
-            XmlNode node = ReplaceChildNode(WebConfig, xmlConfigSource.DocumentElement, hostNode);
+            XmlNode node = ReplaceChildNode(webConfig, xmlConfigSource.DocumentElement, hostNode);
             node.Attributes.Append(attr);
         }
 

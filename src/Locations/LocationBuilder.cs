@@ -16,9 +16,9 @@ namespace ZalteVik.Locations
         private IFileSorter _sorter;
         private Options _options;
 
-        public LocationBuilder(FileItemFactory fileItemfactory, IFileSorter sorter, Options options)
+        public LocationBuilder(FileItemFactory fileItemFactory, IFileSorter sorter, Options options)
         {
-            _fileItemFactory = fileItemfactory;
+            _fileItemFactory = fileItemFactory;
             _sorter = sorter;
             _options = options;
         }

@@ -95,8 +95,8 @@ namespace ZalteVik.Locations
             // transforms are looked for as both .xml and .config files.
             if (_options.ActionType.HasFlag(UpdateType.Sql))
             {
-                var fileLocations = _locationBuilder.GetExecutableLocations("*.sql", directory);
-                foreach (var fileLocation in fileLocations)
+                var sqlLocations = _locationBuilder.GetExecutableLocations("*.sql", directory);
+                foreach (var fileLocation in sqlLocations)
                 {
                     yield return fileLocation;
                 }
@@ -104,14 +104,14 @@ namespace ZalteVik.Locations
 
             if (_options.ActionType.HasFlag(UpdateType.Config))
             {
-                var fileLocations2 = _locationBuilder.GetExecutableLocations("*.xml", directory);
-                foreach (var fileLocation in fileLocations2)
+                var xmlLocations = _locationBuilder.GetExecutableLocations("*.xml", directory);
+                foreach (var fileLocation in xmlLocations)
                 {
                     yield return fileLocation;
                 }
 
-                var fileLocations3 = _locationBuilder.GetExecutableLocations("*.config", directory);
-                foreach (var fileLocation in fileLocations3)
+                var configLocations = _locationBuilder.GetExecutableLocations("*.config", directory);
+                foreach (var fileLocation in configLocations)
                 {
                     yield return fileLocation;
                 }

@@ -264,12 +264,12 @@ namespace ZalteVik.Sql
 
         protected virtual DbConnection GetConnection()
         {
-            var DbProviderFactory = System.Data.Common.DbProviderFactories.GetFactory(ConnectionStringSettings.ProviderName);
+            var providerFactory = System.Data.Common.DbProviderFactories.GetFactory(ConnectionStringSettings.ProviderName);
             // The connection is opened inside the retry, so OpenConnection finds it already open
             // and does not call Open again.
             return _conn = ExecuteWithRetry(() =>
             {
-                var conn = DbProviderFactory.CreateConnection();
+                var conn = providerFactory.CreateConnection();
                 try
                 {
                     conn.ConnectionString = ConnectionStringSettings.ConnectionString;

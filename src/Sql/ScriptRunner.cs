@@ -20,7 +20,7 @@ namespace ZalteVik.Sql
         /// Some SQL statements can't be run the first time since meta data changes however the 
         /// second time will work, eg. view depends on columns in a table that has changed, etc.
         /// </summary>
-        private const int NnumberOfRetries = 3;
+        private const int NumberOfRetries = 3;
 
         #endregion
 
