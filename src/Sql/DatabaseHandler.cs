@@ -150,9 +150,8 @@ namespace ZalteVik.Sql
             {
                 return;
             }
-            // ConnectionState.Closed is 0. An open connection commits any pending transaction
-            // before closing.
-            if (_conn.State != 0)
+            // An open connection commits any pending transaction before closing.
+            if (_conn.State != ConnectionState.Closed)
             {
                 CommitTransaction();
                 _conn.Close();
