@@ -197,7 +197,7 @@ namespace ZalteVik.Config
 
             //remove attributes from Web.Config
             List<XmlAttribute> attrs = new List<XmlAttribute>();
-            foreach (XmlAttribute attr in hostNode.Attributes.Cast<XmlAttribute>())
+            foreach (XmlAttribute attr in hostNode.Attributes)
             {
                 if (!attr.Name.Equals(_configSource))
                 {

@@ -176,7 +176,7 @@ namespace ZalteVik.Sql
         {
             // This does nothing when the handler was built without a transaction or one is already
             // active, so repeated calls share one transaction.
-            if (IsNoTransaction && _shouldRunUnderTransaction == true)
+            if (IsNoTransaction && _shouldRunUnderTransaction)
             {
                 OpenConnection();
                 _trans = _conn.BeginTransaction();

@@ -131,7 +131,7 @@ namespace ZalteVik.Sql
                 requiresValidation = true;
             }
 
-            //Executie script on resources
+            //Execute scripts on resources
             DatabaseHandler.Execute(
                 () =>
                 {
@@ -268,10 +268,10 @@ namespace ZalteVik.Sql
                             throw new ArgumentNullException("Validating query did not return a valid status code, this number should be either -1, 0 or 1. There query was:\n\r" + commandText);
                         }
                         var statusString = reader.FieldCount > 1 ? reader[1] as string : null;
-                        ConsoleOutput.Instance.WriteLineDebug(string.Format("Script validation: {0} - {1}", statusCodeValue, statusString ?? ""));
+                        ConsoleOutput.Instance.WriteLineDebug("Script validation: {0} - {1}", statusCodeValue, statusString ?? "");
                         return new SqlValidationStatus
                         {
-                            StatusCode = (SqlStatusCode)reader[0],
+                            StatusCode = (SqlStatusCode)statusCodeValue,
                             StatusString = statusString
                         };
                     }
