@@ -88,9 +88,8 @@ namespace ZalteVik
                 sorter = new VersionSorter(options, fileItemFactory);
             }
 
-            var builder = new LocationBuilder(new FileItemFactory(), sorter, options);
-            var startPosition = builder.ParseStartLocation(options.LocationPattern);
-            return startPosition;
+            var builder = new LocationBuilder(fileItemFactory, sorter, options);
+            return builder.ParseStartLocation(options.LocationPattern);
         }
 
         protected virtual string ValidateWebConfig(Options options)

@@ -33,8 +33,7 @@ namespace ZalteVik.Common
 
                     // Throws KeyNotFoundException if no executor was registered for this update
                     // type.
-                    IUpdateExecuter e = _executors[updateableLocation.Type];
-                    e.Execute(updateableLocation.Updates);
+                    _executors[updateableLocation.Type].Execute(updateableLocation.Updates);
                 }
                 else
                 {

@@ -33,8 +33,7 @@ namespace ZalteVik.Locations
                 foreach (var subDirectory in _directoryInfo.GetDirectories())
                 {
                     // Children share the same array of remaining parts, not a copy.
-                    var wildcardFolder = new RecursiveWildcardFolder(subDirectory, _locationBuilder, _options) { RemainingParts = RemainingParts };
-                    yield return wildcardFolder;
+                    yield return new RecursiveWildcardFolder(subDirectory, _locationBuilder, _options) { RemainingParts = RemainingParts };
                 }
             }
         }
